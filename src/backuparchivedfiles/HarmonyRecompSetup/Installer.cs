@@ -22,6 +22,12 @@ namespace HarmonyRecompSetup
         public SetupCancelled() : base("Setup was cancelled.") { }
     }
 
+    // fraction: 0..1 of the whole setup, below 0 when only the status changes
+    public delegate void ProgressHandler(double fraction, string status);
+
+    // Shows the licence of Microsoft's C++ build components: does the user accept it?
+    public delegate bool LicenseHandler(string licenseUrl);
+
     public sealed class Installer
     {
         // The intake: the game's install package and the build tools, both
