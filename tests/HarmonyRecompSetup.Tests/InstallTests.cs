@@ -4,7 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace HarmonyRecompSetup.Tests
@@ -155,6 +158,95 @@ namespace HarmonyRecompSetup.Tests
             Directory.CreateDirectory(Path.Combine(install, ".setup", "msvc"));
             File.WriteAllText(Path.Combine(install, ".setup", "msvc", "env.json"), "{\"INCLUDE\": \"include\"}");
             AssertFails("Microsoft C++ components are incomplete", install);
+        }
+
+        [Fact]
+        public void DownloadsFromTheReleaseServer()
+        {
+            // files below root at their path, a little at a time; 404 for the rest
+            string root = StartTests.TempDir();
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string server = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(server + "/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    string file = Path.Combine(root, context.Request.Url.AbsolutePath.TrimStart('/'));
+                    if (!File.Exists(file)) context.Response.StatusCode = 404;
+                    else
+                    {
+                        byte[] bytes = File.ReadAllBytes(file);
+                        context.Response.ContentLength64 = bytes.Length;
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length / 2);
+                        context.Response.OutputStream.Flush();
+                        Thread.Sleep(300);
+                        context.Response.OutputStream.Write(bytes, bytes.Length / 2, bytes.Length - bytes.Length / 2);
+                    }
+                    context.Response.Close();
+                }
+            });
+            Environment.SetEnvironmentVariable("HARMONYRECOMP_RELEASE_SERVER", server);
+            try
+            {
+                Assert.StartsWith("Download of harmonyrecomp-package.zip failed: ", Assert.Throws<Exception>(() => Setup(StartTests.TempDir()).Run()).Message);
+
+                string release = Path.Combine(root, Installer.RepoSlug, "releases", "download", Installer.ReleaseTag);
+                Directory.CreateDirectory(release);
+                foreach (string asset in new[] { Installer.PackageAsset, Installer.ToolchainAsset })
+                    File.Copy(Path.Combine(StandIns.Value, asset), Path.Combine(release, asset));
+                string install = StartTests.TempDir();
+                Setup(install).Run();
+                Assert.True(File.Exists(Path.Combine(install, "harmonyrecomp.exe")));
+                Assert.Contains(progress, p => p.Status.StartsWith("Downloading harmonyrecomp-toolchain.zip"));
+                foreach (string asset in new[] { Installer.PackageAsset, Installer.ToolchainAsset })
+                    Assert.Equal(Installer.ReleaseTag, File.ReadAllText(Path.Combine(install, ".setup", "downloads", asset + ".ok")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HARMONYRECOMP_RELEASE_SERVER", null);
+                listener.Stop();
+            }
+        }
+
+        static bool Alive(string pid)
+        {
+            try { return !File.ReadAllText($"/proc/{pid}/stat").Contains(") Z "); }
+            catch (IOException) { return false; }
+        }
+
+        [Fact]
+        public void CancelEndsTheBuilderAndItsProcesses()
+        {
+            // a slow builder that tells its own and its python.exe's process IDs
+            Action<ZipArchive> slow = zip => Edit(zip, "build.py", _ =>
+                "import os, sys, time\nopen(sys.argv[sys.argv.index('--install-to') + 1] + '/pids', 'w').write(f'{os.getppid()} {os.getpid()}')\ntime.sleep(60)\n");
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + ":" + path);
+            try
+            {
+                // the token's checkpoint, then Installer.Cancel() alone
+                foreach (bool byToken in new[] { true, false })
+                {
+                    string install = Prepared(slow);
+                    var cancel = new CancellationTokenSource();
+                    Installer installer = Setup(install, cancel: cancel.Token);
+                    Task run = Task.Run(() => installer.Run());
+                    string pids = Path.Combine(install, "pids");
+                    for (int i = 0; i < 100 && !File.Exists(pids); i++) Thread.Sleep(100);
+                    if (byToken) cancel.Cancel();
+                    else installer.Cancel();
+                    Exception e = Assert.Throws<AggregateException>(() => run.Wait(10000)).InnerException;
+                    Assert.StartsWith(byToken ? "Setup was cancelled." : "Building the game failed", e.Message);
+                    Assert.DoesNotContain(File.ReadAllText(pids).Split(' '), Alive);
+                }
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
         }
     }
 }

@@ -313,7 +313,8 @@ namespace HarmonyRecompSetup
                 Log($"Ignoring {beside} (it belongs to release {tag ?? "unknown"}, this setup is {ReleaseTag})");
             }
             string target = Path.Combine(downloads, asset);
-            string url = $"https://github.com/{RepoSlug}/releases/download/{ReleaseTag}/{asset}";
+            // HARMONYRECOMP_RELEASE_SERVER=http://127.0.0.1:8000 means: download from that server in place of github.com
+            string url = $"{Environment.GetEnvironmentVariable("HARMONYRECOMP_RELEASE_SERVER") ?? "https://github.com"}/{RepoSlug}/releases/download/{ReleaseTag}/{asset}";
             if (File.Exists(target) && File.Exists(target + ".ok") && File.ReadAllText(target + ".ok").Trim() == ReleaseTag)
             {
                 Log("Already downloaded: " + asset);

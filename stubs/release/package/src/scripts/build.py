@@ -4,6 +4,7 @@
 import argparse
 import os
 import sys
+import time
 
 parser = argparse.ArgumentParser()
 parser.add_argument("--game", required=True)
@@ -30,6 +31,7 @@ for n in range(1, 4):
 print("##stage compile")
 total = max(1, size // 4096)
 for i in range(1, total + 1):
+    time.sleep(0.02)  # as a compile takes its time
     print(f"[{i}/{total}] ppc_recomp.{i}.cpp ({args.jobs} jobs)")
 
 print("##stage install")
