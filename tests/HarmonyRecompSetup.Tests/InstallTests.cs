@@ -28,7 +28,7 @@ namespace HarmonyRecompSetup.Tests
             return dir;
         });
 
-        internal static string Root
+        static string Root
         {
             get
             {
@@ -46,7 +46,7 @@ namespace HarmonyRecompSetup.Tests
 
         // An install folder whose downloads hold the stand-in archives, as an
         // earlier download leaves them; change alters the package.
-        internal static string Prepared(Action<ZipArchive> change = null)
+        static string Prepared(Action<ZipArchive> change = null)
         {
             string install = StartTests.TempDir();
             string downloads = Path.Combine(install, ".setup", "downloads");
@@ -70,7 +70,7 @@ namespace HarmonyRecompSetup.Tests
             using (var writer = new StreamWriter(zip.CreateEntry("src/scripts/" + script).Open())) writer.Write(change(text));
         }
 
-        internal Installer Setup(string install, string dlc = null, bool keep = false, CancellationToken cancel = default(CancellationToken))
+        Installer Setup(string install, string dlc = null, bool keep = false, CancellationToken cancel = default(CancellationToken))
         {
             var options = new SetupOptions { GameFile = game, InstallDir = install, DlcDir = dlc, KeepBuildFiles = keep };
             return new Installer(options, (f, s) => { lock (progress) progress.Add((f, s)); }, line => { lock (log) log.Add(line); },
