@@ -230,7 +230,8 @@ namespace HarmonyRecompSetup
                 Report(1.0, "Done");
                 Log("Setup finished: " + ExePath);
             }
-            finally { if (logFile != null) logFile.Dispose(); }
+            // closed and let go under its lock: a stopped tool may still be writing
+            finally { if (logFile != null) lock (logFile) { logFile.Dispose(); logFile = null; } }
         }
 
         // ------------------------------------------------------------------
@@ -499,7 +500,8 @@ namespace HarmonyRecompSetup
 
         void Log(string line)
         {
-            if (logFile != null) lock (logFile) logFile.WriteLine(line);
+            StreamWriter file = logFile;
+            if (file != null) lock (file) if (file == logFile) file.WriteLine(line);
             log(line);
         }
 
