@@ -243,6 +243,8 @@ namespace HarmonyRecompSetup.Tests
                     else installer.Cancel();
                     Exception e = Assert.Throws<AggregateException>(() => run.Wait(10000)).InnerException;
                     Assert.StartsWith(byToken ? "Setup was cancelled." : "Building the game failed", e.Message);
+                    // a killed process takes a moment to go
+                    for (int i = 0; i < 20 && File.ReadAllText(pids).Split(' ').Any(Alive); i++) Thread.Sleep(100);
                     Assert.DoesNotContain(File.ReadAllText(pids).Split(' '), Alive);
                 }
             }
