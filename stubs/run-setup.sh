@@ -5,8 +5,8 @@
 # run-setup.sh --game FILE --install-to DIR [the setup's other options]
 set -euo pipefail
 stubs=$(cd "$(dirname "$0")" && pwd)
-out=$stubs/../src/backuparchivedfiles/HarmonyRecompSetup/bin/Debug/net48
-dotnet build "$stubs/../src/backuparchivedfiles/HarmonyRecompSetup" -nologo -v q >/dev/null
+out=$stubs/../src/HarmonyRecompSetup/bin/Debug/net48
+dotnet build "$stubs/../src/HarmonyRecompSetup" -nologo -v q >/dev/null
 rm -f "$out"/harmonyrecomp-*.zip
 [ -n "${HARMONYRECOMP_RELEASE_SERVER:-}" ] || "$stubs/release.sh" "$out"
 PATH=$stubs:$PATH exec mono "$out/HarmonyRecompSetup.exe" "$@"
